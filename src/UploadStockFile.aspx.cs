@@ -7,7 +7,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using POSMySQL.POSControl;
-using MySql.Data.MySqlClient;
+using MySqlConnector;
 using System.IO;
 using System.Text;
 using InventoryStockCount;
@@ -590,7 +590,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
         for (int i = 0; i < dtStockTmp.Rows.Count; i++)
         {
             DataRow dr = dtStockTmp.Rows[i];
-            decimal currAmt = POSInventoryStockCardModule.StockCardModule.ConvertMaterialAmountInStockCountToStockCountUnit(dtStockTmp, i, "Summary");
+            decimal currAmt = Convert.ToDecimal(dr[COL_SUMM] == DBNull.Value ? 0 : dr[COL_SUMM]);
             Material mat = new Material();
             mat.MaterialId = Convert.ToInt32(dr[COL_MAT_ID] == DBNull.Value ? 0 : dr[COL_MAT_ID]);
             mat.MaterialAmount = Convert.ToDecimal(dr[COL_FILE_AMOUNT] == DBNull.Value ? 0 : dr[COL_FILE_AMOUNT]);
