@@ -50,7 +50,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
     
 
     private DataTable dtColumn, dtStock, dtStockTmp;
-    private string filePath;
+    private string filePath, tmpFile, tmpStock;
     private int stockType, shopId, staffId, staffRoleId, langId;
     private int month, year;
 
@@ -76,6 +76,8 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
 
             culture = new System.Globalization.CultureInfo(formatClass.CultureString);
             filePath = Server.MapPath("StockFile\\");
+            tmpFile = TB_TMP_FILE + "_" + this.shopId;
+            tmpStock = TB_TMP_STOCK + "_" + this.shopId;
         }
     }
 
@@ -100,7 +102,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
             System.Web.HttpPostedFile hpf = hfc[i];
             if (hpf.ContentLength > 0)
             {
-                fileName = Path.GetFileName(hpf.FileName);
+                fileName = Path.GetFileNameWithoutExtension(hpf.FileName) + ".txt";
                 hpf.SaveAs(this.filePath + fileName);
                 fileExist = true;
             }
@@ -167,8 +169,8 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
             }
             sb.Append("<tr>");
             sb.Append("<td style=\"width:5%;" + styleRedBg + "\" class=\"number\">" + (i + 1) + "</td>");
-            sb.Append("<td style=\"width:30%;\">" + productBarCode + "</td>");
-            sb.Append("<td style=\"width:45%;\">" + productName + "</td>");
+            sb.Append("<td style=\"width:30%;\">" + HttpUtility.HtmlEncode(productBarCode) + "</td>");
+            sb.Append("<td style=\"width:45%;\">" + HttpUtility.HtmlEncode(productName) + "</td>");
             sb.Append("<td style=\"width:10%;\" class=\"number\">" + Convert.ToDecimal(productAmount).ToString(formatClass.MaterialQtyFormat, culture) + "</td>");
             sb.Append("<td style=\"width:10%;" + styleYellowBg + "\" class=\"number\">" + Convert.ToDecimal(fileAmount).ToString(formatClass.MaterialQtyFormat, culture) + "</td>");
             sb.Append("</tr>");
@@ -192,7 +194,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
     {
         using (System.IO.StreamReader sr = System.IO.File.OpenText(filePath + fileName))
         {
-            StringBuilder insertFileTmp = new StringBuilder("insert into " + TB_TMP_FILE);
+            StringBuilder insertFileTmp = new StringBuilder("insert into " + tmpFile);
             insertFileTmp.Append("(file_material_bar_code,file_amount) values ");
             List<MySqlParameter> fileParams = new List<MySqlParameter>();
 
@@ -228,9 +230,12 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
 
             //-----------------  Create temporary table -----------------
             createFileTmp();
-            MySqlCommand insertFileUpload = new MySqlCommand(insertFileTmp.ToString(), conn);
-            insertFileUpload.Parameters.AddRange(fileParams.ToArray());
-            insertFileUpload.ExecuteNonQuery();
+            if (fileParams.Count > 0)
+            {
+                MySqlCommand insertFileUpload = new MySqlCommand(insertFileTmp.ToString().TrimEnd(','), conn);
+                insertFileUpload.Parameters.AddRange(fileParams.ToArray());
+                insertFileUpload.ExecuteNonQuery();
+            }
         }
     }
     /// <summary>
@@ -238,7 +243,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
     /// </summary>
     private void preparedStockData()
     {
-        StringBuilder insertStockTmp = new StringBuilder("insert into " + TB_TMP_STOCK + " values ");
+        StringBuilder insertStockTmp = new StringBuilder("insert into " + tmpStock + " values ");
         List<MySqlParameter> stockParams = new List<MySqlParameter>();
 
         for (int i = 0; i < this.dtStock.Rows.Count; i++)
@@ -291,6 +296,11 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
                 this.dtStock = StockCardModule.WeeklyStockCountViewDetail(dbUtil, conn, dtColumn, this.shopId, from, operationDate, 1, 1, 1, 1, "1");
                 break;
             case MONTHLY_STOCK:
+                if (this.month != 0)
+                {
+                    from = new DateTime(this.year, this.month, 1);
+                    to = new DateTime(this.year, this.month, DateTime.DaysInMonth(this.year, this.month));
+                }
                 this.dtStock = StockCardModule.MonthlyStockCountViewDetail(dbUtil, conn, dtColumn, this.shopId, from, to, 1, 1, 1, 1, "1");
                 break;
         }
@@ -311,14 +321,14 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
         StringBuilder stokTmp = new StringBuilder();
         stokTmp.Append("select a.*, ");
         stokTmp.Append("b.file_material_bar_code,b.file_material_name,b.file_amount");
-        stokTmp.Append(" from tmp_stock_count a ");
-        stokTmp.Append(" left join tmp_stock_file_upload b ");
+        stokTmp.Append(" from " + tmpStock + " a ");
+        stokTmp.Append(" left join " + tmpFile + " b ");
         stokTmp.Append(" on a.material_id=b.file_material_id");
         stokTmp.Append(" union ");
         stokTmp.Append("select a.*, ");
         stokTmp.Append("b.file_material_bar_code,b.file_material_name,b.file_amount");
-        stokTmp.Append(" from tmp_stock_count a ");
-        stokTmp.Append(" right join tmp_stock_file_upload b ");
+        stokTmp.Append(" from " + tmpStock + " a ");
+        stokTmp.Append(" right join " + tmpFile + " b ");
         stokTmp.Append(" on a.material_id=b.file_material_id");
         this.dtStockTmp = dbUtil.List(stokTmp.ToString(), this.conn);
     }
@@ -329,7 +339,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
         StringBuilder stMatCompared = new StringBuilder();
         stMatCompared.Append("select a.file_material_bar_code,sum(a.file_amount) AS file_amount,");
         stMatCompared.Append("c.MaterialID, b.ProductName ");
-        stMatCompared.Append("from tmp_stock_file_upload a ");
+        stMatCompared.Append("from " + tmpFile + " a ");
         stMatCompared.Append("left join "+TB_PRODUCTS+" b ");
         stMatCompared.Append("on a.file_material_bar_code=b.ProductBarCode ");
         stMatCompared.Append("left join "+TB_BARCODE_DETAIL+" c ");
@@ -346,8 +356,8 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
         if (dtMatCompared.Rows.Count > 0)
         {
             List<MySqlParameter> updateParams = new List<MySqlParameter>();
-            stUpdateTmpUpload.Append("truncate table "+TB_TMP_FILE+";");
-            stUpdateTmpUpload.Append("insert into "+TB_TMP_FILE+" values ");
+            stUpdateTmpUpload.Append("truncate table "+tmpFile+";");
+            stUpdateTmpUpload.Append("insert into "+tmpFile+" values ");
 
             for (int i = 0; i < dtMatCompared.Rows.Count; i++)
             {
@@ -375,8 +385,8 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
     private void createStockTmp()
     {
         StringBuilder strDropTmpTable = new StringBuilder();
-        strDropTmpTable.Append("drop table if exists tmp_stock_count;");
-        strDropTmpTable.Append("create table tmp_stock_count(");
+        strDropTmpTable.Append("drop table if exists " + tmpStock + ";");
+        strDropTmpTable.Append("create table " + tmpStock + "(");
         strDropTmpTable.Append("material_id int(11) not null default 0, ");
         strDropTmpTable.Append("material_bar_code varchar(50), ");
         strDropTmpTable.Append("material_name varchar(255), ");
@@ -395,8 +405,8 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
     private void createFileTmp()
     {
         StringBuilder strDropTmpTable = new StringBuilder();
-        strDropTmpTable.Append("drop table if exists " + TB_TMP_FILE + ";");
-        strDropTmpTable.Append("create table " + TB_TMP_FILE + "(");
+        strDropTmpTable.Append("drop table if exists " + tmpFile + ";");
+        strDropTmpTable.Append("create table " + tmpFile + "(");
         strDropTmpTable.Append("file_material_id int(11),");
         strDropTmpTable.Append("file_material_bar_code varchar(50), ");
         strDropTmpTable.Append("file_material_name varchar(255), ");

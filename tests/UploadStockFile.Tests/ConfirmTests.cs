@@ -26,7 +26,9 @@ namespace UploadStockFile.Tests
             string query = "ShopID=41&StaffID=5&StockType=" + stockType + LastMonth;
             DateTime documentDate = stockType == 3 ? LastMonthEnd : Today;
 
-            Assert.Contains("window.close();", Confirm(query, Upload(query, "88411,3\n")));
+            string page = Upload(query, "88411,3\n");
+            Upload("ShopID=44&StaffID=5&StockType=1", "88411,9\n");
+            Assert.Contains("window.close();", Confirm(query, page));
             Assert.Equal("411/3.0000/2.0000/411", Sql(CountedDetails, 41, documentType, documentDate));
 
             Assert.Contains("window.close();", Confirm(query, Upload(query, "88411,4\n")));

@@ -20,7 +20,7 @@ namespace UploadStockFile.Tests
     {
         const string PageUrl = "http://127.0.0.1:8080/UploadStockFile.aspx?";
         const string Db = "Server=127.0.0.1;Database=stockcount;User ID=stockcount;Password=stockcount";
-        static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromMinutes(3) };
+        public static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromMinutes(3) };
 
         public static object Sql(string sql, params object[] values)
         {
@@ -73,10 +73,10 @@ namespace UploadStockFile.Tests
         }
 
         /// <summary>Opens the page and uploads the file's text with BtnUpload.</summary>
-        public static string Upload(string query, string fileText)
+        public static string Upload(string query, string fileText, string fileName = "count.txt")
         {
             MultipartFormDataContent form = Form(Get(query), "BtnUpload", "Upload");
-            form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(fileText)), "FileUpload1", "count.txt");
+            form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(fileText)), "FileUpload1", fileName);
             return Ok(Http.PostAsync(PageUrl + query, form).Result);
         }
 

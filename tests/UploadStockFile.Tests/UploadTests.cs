@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using Xunit;
 using static UploadStockFile.Tests.Site;
 
@@ -14,20 +15,20 @@ namespace UploadStockFile.Tests
         {
             Reset(31);
             Material(31, 311, "Cola", 6, 1);
-            Material(31, 312, "Water", 1, 1);
+            Material(31, 312, "Fish & Chips", 1, 1);
             Document(31, 1, MonthStart.AddMonths(-1), 2, 311, 24);
             Document(31, 2, Today, 2, 311, 6);
             Document(31, 1, Today, 2, 312, 10);
 
-            string page = Upload("ShopID=31&StaffID=5&StockType=1", "88311,4\n88312,7\n8899999,1\n");
+            string page = Upload("ShopID=31&StaffID=5&StockType=1", "88311,4\n88312,7\nP&G-1,1\n");
 
             var rows = Rows(page);
             Assert.Equal(3, rows.Count);
             Assert.Equal("M311|Cola|3.00|4.00", rows[0].Cells);
             Assert.DoesNotContain("#FFD129", rows[0].Html);
-            Assert.Equal("M312|Water|10.00|7.00", rows[1].Cells);
+            Assert.Equal("M312|Fish &amp; Chips|10.00|7.00", rows[1].Cells);
             Assert.Contains("#FFD129", rows[1].Html);
-            Assert.Equal("8899999||0.00|1.00", rows[2].Cells);
+            Assert.Equal("P&amp;G-1||0.00|1.00", rows[2].Cells);
             Assert.Contains("background:red", rows[2].Html);
             Assert.Contains("พบสินค้าที่ไม่มีในระบบหรือไม่ได้ตั้งค่าการนับไว้ 1 ตัว", page);
             Assert.Contains("<span id=\"LabelTotal\">Total: 3</span>", page);
@@ -35,10 +36,11 @@ namespace UploadStockFile.Tests
         }
 
         [Theory]
-        [InlineData(1, "5.00")]
-        [InlineData(2, "5.00")]
-        [InlineData(3, "12.00")]
-        public void EachStockTypeCountsItsOwnPeriod(int stockType, string systemAmount)
+        [InlineData(1, 0, "5.00")]
+        [InlineData(2, 0, "5.00")]
+        [InlineData(3, 0, "12.00")]
+        [InlineData(3, -1, "0.00")]
+        public void EachStockTypeCountsItsOwnPeriod(int stockType, int months, string systemAmount)
         {
             Reset(32);
             Material(32, 321, "Rice", 1, 1, 2, 3);
@@ -46,7 +48,8 @@ namespace UploadStockFile.Tests
             Document(32, 1, MonthStart, 2, 321, 5);
             Document(32, 1, MonthStart.AddDays(1), 2, 321, 7);
 
-            string page = Upload("ShopID=32&StaffID=5&StockType=" + stockType, "88321,5\n");
+            DateTime month = MonthStart.AddMonths(months);
+            string page = Upload("ShopID=32&StaffID=5&StockType=" + stockType + "&Month=" + month.Month + "&Year=" + month.Year, "88321,5\n");
 
             Assert.Equal("M321|Rice|" + systemAmount + "|5.00", Assert.Single(Rows(page)).Cells);
             Assert.Contains("value=\"Confirm\" id=\"ButtonConfirm\"", page);
@@ -54,6 +57,8 @@ namespace UploadStockFile.Tests
 
         [Theory]
         [InlineData(true, "88331,1\nno amount\n88331,2\n", "รูปแบบไม่ถูกต้อง กรุณาตรวจสอบไฟล์นับสต๊อก")]
+        [InlineData(true, "88331,1\n\n", "รูปแบบไม่ถูกต้อง กรุณาตรวจสอบไฟล์นับสต๊อก")]
+        [InlineData(true, "no amount\n", "รูปแบบไม่ถูกต้อง กรุณาตรวจสอบไฟล์นับสต๊อก")]
         [InlineData(false, "88331,1\n", "ไม่พบข้อมูล กรุณาตรวจสอบการตั้งค่านับสต๊อก")]
         public void UploadAlerts(bool setUp, string file, string alert)
         {
@@ -61,6 +66,16 @@ namespace UploadStockFile.Tests
             Material(33, 331, "Salt", 1, setUp ? new[] { 1 } : new int[0]);
 
             Assert.Contains("alert('" + alert + "');", Upload("ShopID=33&StaffID=5&StockType=1", file));
+        }
+
+        [Fact]
+        public void UploadedFileIsNotKeptAsAServerPage()
+        {
+            Reset(34);
+            Material(34, 341, "Oil", 1, 1);
+
+            Assert.Equal("M341|Oil|0.00|2.00", Assert.Single(Rows(Upload("ShopID=34&StaffID=5&StockType=1", "88341,2\n", "count.aspx"))).Cells);
+            Assert.Equal(HttpStatusCode.NotFound, Http.GetAsync("http://127.0.0.1:8080/StockFile/count.aspx").Result.StatusCode);
         }
     }
 }
