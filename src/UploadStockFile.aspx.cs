@@ -203,15 +203,15 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
                 try
                 {
                     String txtLine = sr.ReadLine();
-                    string[] imgQty = txtLine.Split(',');
-                    string imgActual = imgQty[0];
-                    decimal imgActualQty = decimal.Parse(imgQty[1]);
+                    string[] barCodeAmount = txtLine.Split(',');
+                    string barCode = barCodeAmount[0];
+                    decimal amount = decimal.Parse(barCodeAmount[1]);
                     
-                    if (imgActual != null && !imgActual.Equals(""))
+                    if (barCode != null && !barCode.Equals(""))
                     {
                         string barCodeParam = "@barCode" + fileParams.Count;
-                        insertFileTmp.Append("(" + barCodeParam + ", " + imgActualQty + ")");
-                        fileParams.Add(new MySqlParameter(barCodeParam, imgActual.Replace("'", "")));
+                        insertFileTmp.Append("(" + barCodeParam + ", " + amount + ")");
+                        fileParams.Add(new MySqlParameter(barCodeParam, barCode.Replace("'", "")));
                         if (sr.Peek() > 0)
                         {
                             insertFileTmp.Append(",");
