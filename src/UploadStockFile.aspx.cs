@@ -263,7 +263,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
             insertStockTmp.Append(dr["UnitLargeRatio"] + ", ");
             insertStockTmp.Append(dr["UnitSmallRatio"] + ", ");
             insertStockTmp.Append(dr["Begining"] + ", ");
-            insertStockTmp.Append("" + POSInventoryStockCardModule.StockCardModule.ConvertMaterialAmountInStockCountToStockCountUnit(dtStock, i, "Summary") + "");
+            insertStockTmp.Append(StockCardModule.ConvertMaterialAmountInStockCountToStockCountUnit(dtStock, i, "Summary"));
             insertStockTmp.Append(")");
             if (i < this.dtStock.Rows.Count - 1)
             {
@@ -335,7 +335,6 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
 
     private DataTable compareMaterial()
     {
-        DataTable dtMatCompared = new DataTable();
         StringBuilder stMatCompared = new StringBuilder();
         stMatCompared.Append("select a.file_material_bar_code,sum(a.file_amount) AS file_amount,");
         stMatCompared.Append("c.MaterialID, b.ProductName ");
@@ -345,8 +344,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
         stMatCompared.Append("left join "+TB_BARCODE_DETAIL+" c ");
         stMatCompared.Append("on b.ProductID=c.ProductID ");
         stMatCompared.Append("group by a.file_material_bar_code");
-        dtMatCompared = dbUtil.List(stMatCompared.ToString(), conn);
-        return dtMatCompared;
+        return dbUtil.List(stMatCompared.ToString(), conn);
     }
 
     private void prearedFileTmp()
@@ -459,8 +457,6 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
 
     private void saveMonthlyStock()
     {
-        StockCountMonthly stockCount = new StockCountMonthly(this.shopId);
-        DateTime from = new DateTime(this.year, this.month, 1);
         DateTime to = new DateTime(this.year, this.month, DateTime.DaysInMonth(this.year, this.month));
         StockCountMonthly sc = new StockCountMonthly(this.shopId, to);
         bool isApproved = sc.CheckMonthlyDocIsApprove(this.dbUtil, this.conn);
@@ -502,9 +498,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
         DateTime currDate = DateTime.Now;
         DateTime operationDate = this.getOperationDate();
         bool is_day_done = c.CheckTransferDocument(this.dbUtil, this.conn, this.shopId, ref currDate);
-        int status = c.GetWorkingStockDocument(this.dbUtil, this.conn, operationDate);
-        DateTime workingDate = DateTime.Now;
-        DateTime from = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
+        c.GetWorkingStockDocument(this.dbUtil, this.conn, operationDate);
         if (is_day_done)
         {
             if (currDate.Month == c.DocumentDate.Month)
@@ -516,7 +510,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
                     List<Material> lstMaterial = this.preparedMaterialLst(out materialId, out unitLargeId, out currAmount, out stockAmount);
                     if (c.DocumentId == 0)
                     {
-                        if (!c.SaveCountData(this.dbUtil,this.conn, Convert.ToInt32(this.staffId), lstMaterial))
+                        if (!c.SaveCountData(this.dbUtil,this.conn, this.staffId, lstMaterial))
                             ScriptManager.RegisterClientScriptBlock(this.Page, typeof(Page), "alertSaveStock", "alert('" + c.RefResultText + "');", true);
                         this.closeWindow();
                     }
@@ -541,7 +535,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
         StockCountDaily c = new StockCountDaily(this.conn, this.shopId);
         DateTime currDate = DateTime.Now;
         bool is_day_done = c.CheckTransferDocument(this.dbUtil, this.conn, this.shopId, ref currDate);
-        int status = c.GetWorkingStockDocument(this.dbUtil, this.conn, this.getOperationDate());
+        c.GetWorkingStockDocument(this.dbUtil, this.conn, this.getOperationDate());
         if (is_day_done)
         {
             if (currDate.Month == c.DocumentDate.Month)
@@ -553,7 +547,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
                     List<Material> lstMaterial = this.preparedMaterialLst(out materialId,out unitLargeId,out currAmount,out stockAmount);
                     if (c.DocumentId == 0)
                     {
-                        if (!c.SaveCountData(this.dbUtil,this.conn, Convert.ToInt32(this.staffId), lstMaterial))
+                        if (!c.SaveCountData(this.dbUtil,this.conn, this.staffId, lstMaterial))
                             ScriptManager.RegisterClientScriptBlock(this.Page, typeof(Page), "alertSaveStock", "alert('" + c.RefResultText + "');", true);
                         this.closeWindow();
                     }

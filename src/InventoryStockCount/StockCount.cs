@@ -130,8 +130,6 @@ namespace InventoryStockCount
     {
         public const int DOCUMENT_TYPE = 7;
 
-        public StockCountMonthly(int shopId) : base(shopId, DOCUMENT_TYPE) { }
-
         public StockCountMonthly(int shopId, DateTime documentDate) : base(shopId, DOCUMENT_TYPE)
         {
             this.DocumentDate = documentDate;
