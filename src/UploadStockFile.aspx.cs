@@ -75,7 +75,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
             posUtil.FormatParam(ref formatClass, langId, conn);
 
             culture = new System.Globalization.CultureInfo(formatClass.CultureString);
-            filePath = Server.MapPath("StockFile\\");
+            filePath = Server.MapPath(STOCK_DIR + "\\");
             tmpFile = TB_TMP_FILE + "_" + this.shopId;
             tmpStock = TB_TMP_STOCK + "_" + this.shopId;
         }
