@@ -112,7 +112,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
         if (fileExist)
         {
             this.readFile(fileName);
-            prearedFileTmp();
+            preparedFileTmp();
             this.getStock();
 
             if (this.dtStock.Rows.Count > 0)
@@ -347,7 +347,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
         return dbUtil.List(stMatCompared.ToString(), conn);
     }
 
-    private void prearedFileTmp()
+    private void preparedFileTmp()
     {
         DataTable dtMatCompared = this.compareMaterial();
         StringBuilder stUpdateTmpUpload = new StringBuilder();
