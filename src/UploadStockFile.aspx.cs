@@ -420,7 +420,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
     private DateTime getFromDate()
     {
         DateTime today = DateTime.Now;
-        return new DateTime(today.Year, DateTime.Now.Month, 1);
+        return new DateTime(today.Year, today.Month, 1);
     }
 
     /// <summary>
@@ -429,7 +429,7 @@ public partial class Inventory_UploadStockFile : System.Web.UI.Page
     private DateTime getToDate()
     {
         DateTime today = DateTime.Now;
-        return new DateTime(today.Year, DateTime.Now.Month, DateTime.DaysInMonth(DateTime.Now.Year, DateTime.Now.Month));
+        return new DateTime(today.Year, today.Month, DateTime.DaysInMonth(today.Year, today.Month));
     }
 
     private DateTime getOperationDate()
