@@ -50,12 +50,12 @@ namespace InventoryStockCount
         }
 
         /// <summary>
-        /// Sets DocumentDate; the working document of this type for that date goes into DocumentId. Returns its status, 0 when none.
+        /// Sets DocumentDate; the working document of this type for that date goes into DocumentId.
         /// </summary>
-        public int GetWorkingStockDocument(CDBUtil dbUtil, MySqlConnection conn, DateTime date)
+        public void GetWorkingStockDocument(CDBUtil dbUtil, MySqlConnection conn, DateTime date)
         {
             this.DocumentDate = date;
-            return this.findDocument(dbUtil, conn, STATUS_WORKING);
+            this.findDocument(dbUtil, conn, STATUS_WORKING);
         }
 
         /// <summary>
