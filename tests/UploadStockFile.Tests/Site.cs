@@ -18,7 +18,8 @@ namespace UploadStockFile.Tests
     /// </summary>
     public static class Site
     {
-        const string PageUrl = "http://127.0.0.1:8080/UploadStockFile.aspx?";
+        public const string SiteUrl = "http://127.0.0.1:8080/";
+        const string PageUrl = SiteUrl + "UploadStockFile.aspx?";
         const string Db = "Server=127.0.0.1;Database=stockcount;User ID=stockcount;Password=stockcount";
         public static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromMinutes(3) };
 

@@ -75,7 +75,7 @@ namespace UploadStockFile.Tests
             Material(34, 341, "Oil", 1, 1);
 
             Assert.Equal("M341|Oil|0.00|2.00", Assert.Single(Rows(Upload("ShopID=34&StaffID=5&StockType=1", "88341,2\n", "count.aspx"))).Cells);
-            Assert.Equal(HttpStatusCode.NotFound, Http.GetAsync("http://127.0.0.1:8080/StockFile/count.aspx").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, Http.GetAsync(SiteUrl + "StockFile/count.aspx").Result.StatusCode);
         }
     }
 }
